@@ -1,0 +1,25 @@
+using System.Linq;
+
+using CommandLine;
+using CommandLine.Text;
+
+using ConsoleUtils;
+
+namespace SpecSync.AzureDevOps.CLI.Options
+{
+    [Verb("pull", HelpText = "Pull changes from Azure DevOps server to the local repository. This by default includes creation of new scenarios from unlinked test cases (create) and changing scenarios of linked test cases (change).")]
+    public class PullOptions : SyncOptions
+    {
+        /// <summary>
+        /// Create-only and link-only are separate flags on pull and push; neither class checks them
+        /// against other options.
+        /// </summary>
+        [Option("createOnly", Required = false, Default = false, HelpText = "If specified, the command will create new scenarios for the unlinked Test Cases only and the existing scenarios will not be modified. This setting automatically enables the 'enableCreatingScenariosForNewTestCases' pull setting.")]
+        public bool CreateOnlyMode { get; set; }
+
+        public bool GetCreateOnlyMode()
+        {
+            return CreateOnlyMode;
+        }
+    }
+}

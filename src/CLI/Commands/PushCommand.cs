@@ -1,0 +1,31 @@
+using SpecSync.CLI.Infrastructure;
+using SpecSync.IO;
+
+namespace SpecSync.CLI.Commands;
+
+public class PushCommand : SyncCommand
+{
+	/// <summary>
+	/// In link-only mode new scenarios are linked to new Test Cases, and existing Test Cases are
+	/// left unchanged.
+	/// </summary>
+	public FlagOption LinkOnlyMode = new(
+		"--linkOnly",
+		"If specified, the command will link new scenarios to new Test Cases only and the existing Test Cases will not be updated.");
+
+	public PushCommand() : base("push", "Push changes of the scenarios on the local repository to the Azure DevOps server. This by default includes linking of new scenarios to new test cases (link) and updating test cases of linked scenarios (update).")
+	{
+	}
+
+	public override void AddCommandOptions(IFileSystem fileSystem)
+	{
+		Add(LinkOnlyMode);
+
+		base.AddCommandOptions(fileSystem);
+	}
+
+	/// <summary>
+	/// Null means the flag was not given, as opposed to an explicit false.
+	/// </summary>
+	public bool? GetLinkOnlyMode(CliContext context) => LinkOnlyMode.GetValueOrNull(context);
+}
