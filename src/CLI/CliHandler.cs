@@ -13,8 +13,6 @@ using SpecSync.Execution;
 using SpecSync.Integration.AzureDevOps;
 using SpecSync.IO;
 using SpecSync.Plugins;
-using SpecSync.Product.License;
-using SpecSync.Projects;
 using SpecSync.Telemetry;
 using SpecSync.Tracing;
 

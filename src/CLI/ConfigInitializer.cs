@@ -1,8 +1,9 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using SpecSync.CLI.Options;
+using BoDi;
 using SpecSync.Configuration;
+using SpecSync.Configuration.Wizards;
 using SpecSync.Integration;
 using SpecSync.Shared;
 using SpecSync.Synchronization.Hashing;
@@ -16,9 +17,13 @@ namespace SpecSync.CLI
     {
         private readonly IPasswordHelper _passwordHelper;
         private readonly IConsole _console;
+        private readonly SpecSyncConfiguration _config;
+        private readonly Action<IObjectContainer, SpecSyncProduct> _configureContainer;
 
-        public ConfigInitializer()
+        public ConfigInitializer(SpecSyncConfiguration config, Action<IObjectContainer, SpecSyncProduct> configureContainer)
         {
+            _config = config;
+            _configureContainer = configureContainer;
             _console = new InteractiveConsole();
             _passwordHelper = new ConsolePasswordHelper(_console);
         }
@@ -27,12 +32,12 @@ namespace SpecSync.CLI
         /// Declining a question, or running without an interactive session, ends with the
         /// "Cancelled." message instead of an exception. Other exceptions are not caught here.
         /// </summary>
-        public void Init(InitOptions options)
+        public void Init(InitializeConfigContext context)
         {
             bool cancelled;
             try
             {
-                cancelled = !InitInternal(options);
+                cancelled = !InitInternal(context);
             }
             catch (UserInteractiveSessionRequiredException)
             {
@@ -48,13 +53,13 @@ namespace SpecSync.CLI
                 _console.WriteLine("Cancelled.", TraceHighlight.Warning);
         }
 
-        private bool InitInternal(InitOptions options)
+        private bool InitInternal(InitializeConfigContext context)
         {
-            var settings = new ConfigInitSettings();
+            var settings = new ConfigInitSettings(_config.Product);
             // When no path is given, the file goes to specsync.json in the current working
             // directory.
-            settings.ConfigFilePath = options.GetConfigFilePath() ?? Path.Combine(Directory.GetCurrentDirectory(), "specsync.json");
-            settings.ProjectUrl = options.GetProjectUrl();
+            settings.ConfigFilePath = context.ConfigFilePath ?? Path.Combine(Directory.GetCurrentDirectory(), "specsync.json");
+            settings.ProjectUrl = context.ProjectUrl;
 
             Welcome(settings);
 
@@ -147,7 +152,7 @@ namespace SpecSync.CLI
         {
             switch (settings.Product)
             {
-                case SpecSyncProduct.AzureDevOps:
+                case SpecSyncProduct.ADO:
                     // The trailing slash is trimmed so the stored URL has one consistent form. The
                     // known-remote entry written to the user config uses this same value.
                     return _console.ReadValue("Azure DevOps project URL", settings.ProjectUrl, CheckProjectUrl).TrimEnd('/');
@@ -220,7 +225,8 @@ namespace SpecSync.CLI
         private bool CheckConnect(ConfigInitSettings settings)
         {
             var configuration = new SpecSyncConfiguration();
-            configuration.Product = Program.GetProduct();
+            configuration.Product = _config.Product;
+            configuration.Remote.IgnoreCertificateErrorsForThumbprint = _config.Remote.IgnoreCertificateErrorsForThumbprint;
             // This makes sure a Jira section exists before the configuration task and the
             // connector read it, even for other products.
             configuration.Jira ??= new JiraConfiguration();
@@ -255,7 +261,7 @@ namespace SpecSync.CLI
                 var userNameLabel = "User name";
                 switch (settings.Product)
                 {
-                    case SpecSyncProduct.AzureDevOps:
+                    case SpecSyncProduct.ADO:
                         userNameLabel = "Azure DevOps personal access token (PAT) or user name";
                         break;
                     case SpecSyncProduct.Jira:
@@ -277,7 +283,7 @@ namespace SpecSync.CLI
 
                 switch (settings.Product)
                 {
-                    case SpecSyncProduct.AzureDevOps:
+                    case SpecSyncProduct.ADO:
                         // intentionally left as "Password"
                         break;
 
@@ -307,7 +313,7 @@ namespace SpecSync.CLI
             return true;
         }
 
-        private static void CreateConnector(SyncSettings syncSettings)
+        private void CreateConnector(SyncSettings syncSettings)
         {
             var connectorFactory = CreateConnectorFactory(syncSettings);
             connectorFactory.OpenRemoteConnection();
@@ -316,7 +322,7 @@ namespace SpecSync.CLI
         /// <summary>
         /// A separate container is built only for this connection test.
         /// </summary>
-        private static IRemoteConnectionFactory CreateConnectorFactory(SyncSettings syncSettings)
+        private IRemoteConnectionFactory CreateConnectorFactory(SyncSettings syncSettings)
         {
             var traceListener = new ConsoleTraceListener();
             var tracer = new SpecSyncTracer(syncSettings, traceListener);
@@ -338,7 +344,7 @@ namespace SpecSync.CLI
 
             // Product-specific registrations are added last, so they can supply the
             // IRemoteConnectionFactory resolved below.
-            Program.ConfigureContainerForProduct(container, syncSettings.Product);
+            _configureContainer(container, syncSettings.Product);
 
             return container.Resolve<IRemoteConnectionFactory>();
         }
@@ -379,7 +385,7 @@ namespace SpecSync.CLI
             var configFileWriter = SpecSyncConfigFileWriter.Create(settings.ConfigFilePath, settings.Product);
             switch (settings.Product)
             {
-                case SpecSyncProduct.AzureDevOps:
+                case SpecSyncProduct.ADO:
                     configFileWriter.SetConfigValue("remote/projectUrl", settings.ProjectUrl);
                     break;
 
@@ -414,9 +420,9 @@ namespace SpecSync.CLI
         /// </summary>
         private class ConfigInitSettings
         {
-            public ConfigInitSettings()
+            public ConfigInitSettings(SpecSyncProduct product)
             {
-                Product = Program.GetProduct();
+                Product = product;
             }
 
             public string ProjectUrl { get; set; }

@@ -13,7 +13,7 @@ namespace SpecSync.CLI;
 
 public class NuGetPluginResolverWithSignatureCheck : NuGetPluginResolver
 {
-    public NuGetPluginResolverWithSignatureCheck(ISpecSyncTracer tracer, ISpecSyncSettings settings, IConsole console, IFileSystem fileSystem) : base(tracer, settings, console, fileSystem)
+    public NuGetPluginResolverWithSignatureCheck(ISpecSyncTracer tracer, ISyncSettings settings, IConsole console, IFileSystem fileSystem) : base(tracer, settings, console, fileSystem)
     {
     }
 

@@ -29,41 +29,41 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 		"TEST_RESULT_FILE",
 		"-r",
 		"use from config file",
-		aliases: new[] { "--testResultFile" });
+		deprecatedAliases: new[] { "--testResultFile" });
 
 	public ConsoleOption<string> TestResultFormat = new(
 		"--testResultFormat",
 		"The file format of the file to publish (use '?' to list possible formats).",
 		"FORMAT",
-		shortName: "-f",
-		defaultValueDescription: "use from config file or detect automatically",
-		aliases: new[] { "--testResultFileFormat" });
+		alias: "-f",
+		defaultValueDescriptor: "use from config file or detect automatically",
+		deprecatedAliases: new[] { "--testResultFileFormat" });
 
 	public DelimitedOption AttachedFile = new(
 		"--attachFile",
 		';',
 		"Semicolon separated list of file paths that should be attached to the test run additionally. (e.g. 'error1.png;error2.log')",
 		"FILE",
-		defaultValueDescription: "only the test result file is attached",
-		aliases: new[] { "--attachedFiles" });
+		defaultValueDescriptor: "only the test result file is attached",
+		deprecatedAliases: new[] { "--attachedFiles" });
 
 	public ConsoleOption<string> RunName = new(
 		"--runName",
 		"The name of the test run to be created. Can also be used as '--testRunSetting \"name=value\"'.",
 		"RUN_NAME",
-		defaultValueDescription: "get from test result file");
+		defaultValueDescriptor: "get from test result file");
 
 	public ConsoleOption<string> RunComment = new(
 		"--runComment",
 		"The comment or description field of the test run to be created. Can also be used as '--testRunSetting \"comment=value\"'.",
 		"COMMENT",
-		defaultValueDescription: "get from test result file");
+		defaultValueDescriptor: "get from test result file");
 
 	public ConsoleOption<string> TestResultComment = new(
 		"--testResultComment",
 		"The comment added to the individual test results within the created test run. Can also be used as '--testResultSetting \"comment=value\"'.",
 		"COMMENT",
-		defaultValueDescription: "not specified");
+		defaultValueDescriptor: "not specified");
 
 	public DelimitedOption TestRunSettings = new(
 		"--testRunSetting",
@@ -81,25 +81,25 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 		"--testConfiguration",
 		"The Azure DevOps test configuration name or ID to publish the results for. For specifying an ID, use '#1234' format.",
 		"TEST_CONFIG",
-		shortName: "-c",
-		defaultValueDescription: "use from config file");
+		alias: "-c",
+		defaultValueDescriptor: "use from config file");
 
 	public FlagOption DisablePipelineAssociation = new(
 		"--disablePipelineAssociation",
 		"If specified, the published test results will not be associated to the build or release pipeline. This is useful if the Azure DevOps project of the build is different to the project of the Test Cases.",
-		helpLinkUri: "https://help.example/specsync-pipeline-not-found");
+		seeAlsoLink: "https://help.example/specsync-pipeline-not-found");
 
 	public ConsoleOption<string> TestSuite = new(
 		"--testSuite",
 		"A test suite name or ID to publish the test results to. For specifying an ID, use '#1234' format. (e.g. 'My Suite' or '#1234')",
 		"TEST_SUITE",
-		defaultValueDescription: "use from config file");
+		defaultValueDescriptor: "use from config file");
 
 	public ConsoleOption<string> TestPlan = new(
 		"--testPlan",
 		"The name or the ID of the test plan to search the test suite in. For specifying an ID, use '#1234' format. (e.g. 'My Plan' or '#1234')",
 		"TEST_PLAN",
-		defaultValueDescription: "all test plans are scanned through");
+		defaultValueDescriptor: "all test plans are scanned through");
 
 	public DelimitedOption Hierarchies = new(
 		"--hierarchy",
@@ -117,7 +117,7 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 		"--buildId",
 		"Deprecated. Please use '--testRunSetting buildId=<value>' instead",
 		"BUILD_ID",
-		defaultValueDescription: "detect from current build",
+		defaultValueDescriptor: "detect from current build",
 		isHidden: true);
 
 	[Obsolete("Deprecated.")]
@@ -125,7 +125,7 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 		"--buildNumber",
 		"Deprecated. Please use '--testRunSetting buildNumber=<value>' instead",
 		"BUILD_NUMBER",
-		defaultValueDescription: "detect from current build",
+		defaultValueDescriptor: "detect from current build",
 		isHidden: true);
 
 	[Obsolete("Deprecated.")]
@@ -133,7 +133,7 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 		"--buildFlavor",
 		"Deprecated. Please use '--testRunSetting buildFlavor=<value>' instead",
 		"BUILD_FLAVOR",
-		defaultValueDescription: "detect from current build",
+		defaultValueDescriptor: "detect from current build",
 		isHidden: true);
 
 	[Obsolete("Deprecated.")]
@@ -141,7 +141,7 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 		"--buildPlatform",
 		"Deprecated. Please use '--testRunSetting buildPlatform=<value>' instead",
 		"BUILD_PLATFORM",
-		defaultValueDescription: "detect from current build",
+		defaultValueDescriptor: "detect from current build",
 		isHidden: true);
 
 	[Obsolete("Deprecated.")]
@@ -149,7 +149,7 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 		"--testPlanId",
 		"Deprecated. Please use '--testPlan' instead.",
 		"TEST_PLAN_ID",
-		defaultValueDescription: "all test plans are scanned through",
+		defaultValueDescriptor: "all test plans are scanned through",
 		isHidden: true);
 
 	#endregion
@@ -231,7 +231,7 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
 	{
 		// Each value is split again on ';', so "a.png;b.log" passed once and "a.png" and "b.log"
 		// passed as two options give the same list.
-		return AttachedFile.GetValueOrDefault(context, fileNames =>
+		return AttachedFile.GetValueOrDefault(context, null, fileNames =>
 			fileNames.SelectMany(fn => fn.Split(';')).ToArray());
 	}
 

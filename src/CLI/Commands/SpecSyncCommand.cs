@@ -1,4 +1,5 @@
 using System.CommandLine;
+using System.CommandLine.Completions;
 using SpecSync.CLI.Infrastructure;
 using SpecSync.IO;
 using SpecSync.Licensing;
@@ -27,7 +28,7 @@ public abstract class SpecSyncCommand : ConsoleCommand
         "--license",
         "The license key or the path to the license file (can be relative to the project folder).",
         "LICENSE_FILE",
-        usage: "use from config file or 'specsync.lic'");
+        defaultValueDescriptor: "use from config file or 'specsync.lic'");
 
     /// <summary>
     /// The flag to disable statistics
@@ -43,7 +44,7 @@ public abstract class SpecSyncCommand : ConsoleCommand
         "--log",
         "If specified, the output will also be saved to a log file.",
         "LOG_FILE",
-        usage: "no log file written");
+        defaultValueDescriptor: "no log file written");
 
     /// <summary>
     /// Can be used to override configuration file settings.
@@ -53,7 +54,7 @@ public abstract class SpecSyncCommand : ConsoleCommand
         ';',
         "Can be used to override configuration file settings.",
         "CONFIG_UPDATE",
-        helpUrl: "https://help.example/specsync-configoverride");
+        seeAlsoLink: "https://help.example/specsync-configoverride");
 
     /// <summary>
     /// Initializes a new instance of the <see cref="SpecSyncCommand"/> class.
@@ -116,7 +117,7 @@ public abstract class SpecSyncCommand : ConsoleCommand
                     fileSystem.Directory.GetCurrentDirectory(),
                     "*.json",
                     SearchOption.TopDirectoryOnly)
-                .Select(SpecSync.IO.Path.GetFileName)
+                .Select(Path.GetFileName)
                 .Where(f => f.StartsWith(arg.WordToComplete, StringComparison.OrdinalIgnoreCase))
                 .Select(f => f);
     }

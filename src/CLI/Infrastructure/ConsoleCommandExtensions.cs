@@ -41,6 +41,15 @@ namespace SpecSync.CLI.Infrastructure
             return converter(option.GetValue(context)!);
         }
 
+        /// <summary>
+        /// The option's path made absolute against the current folder, or null when not given.
+        /// </summary>
+        public static string? GetValueFullPathOrDefault(this Option<string?> option, CliContext context)
+        {
+            var path = option.GetValueOrDefault(context);
+            return path == null ? null : context.FileSystem.Path.GetFullPath(path);
+        }
+
         public static List<string>? GetValueOrDefaultList(this Option<string[]> option, CliContext context, List<string>? defaultValue = null)
         {
             return option.GetValueOrDefault(context, defaultValue, v => v?.ToList());
@@ -93,7 +102,7 @@ namespace SpecSync.CLI.Infrastructure
             return result.Action is ParseErrorAction;
         }
 
-        public static string GetDescription(string description, string? defaultValueDescriptor = null, string? seeAlsoLink = null)
+        public static string GetDescription(this string description, string? defaultValueDescriptor = null, string? seeAlsoLink = null)
         {
             // The see-also text comes before the default, e.g. "X. See L for details. [default:
             // D]".

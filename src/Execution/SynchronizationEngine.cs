@@ -1,0 +1,148 @@
+using BoDi;
+using SpecSync.CLI;
+using SpecSync.Configuration;
+using SpecSync.Configuration.Wizards;
+using SpecSync.Integration;
+using SpecSync.IO;
+using SpecSync.Licensing;
+using SpecSync.Plugins;
+using SpecSync.Synchronization.Hashing;
+using SpecSync.Tasks;
+using SpecSync.Telemetry;
+using SpecSync.Tracing;
+using SpecSync.Utils;
+
+namespace SpecSync.Execution;
+
+#nullable enable
+
+public interface ISynchronizationEngine
+{
+    CommandResult PerformInitialize(InitializeConfigContext context);
+    CommandResult PerformUpgrade(ConfigUpgradeContext context);
+    CommandResult PerformPush();
+    CommandResult PerformPull();
+    CommandResult PerformPublishTestResults();
+    CommandResult PerformReLink();
+    CommandResult PerformLicenseCheck();
+}
+
+/// <summary>
+/// Runs the jobs of the program in a container built for the run's configuration.
+/// </summary>
+public class SynchronizationEngine : ISynchronizationEngine
+{
+    private readonly IObjectContainer _container;
+    private readonly SpecSyncConfiguration _config;
+    private readonly ISpecSyncTracer _tracer;
+    private readonly Action<IObjectContainer, SpecSyncProduct> _configureContainer;
+
+    private SynchronizationEngine(IObjectContainer container, SpecSyncConfiguration config, Action<IObjectContainer, SpecSyncProduct> configureContainer)
+    {
+        _container = container;
+        _config = config;
+        _configureContainer = configureContainer;
+        _tracer = container.Resolve<ISpecSyncTracer>();
+    }
+
+    public static SynchronizationEngine Initialize(SpecSyncConfiguration config, ITraceListener? traceListener, Action<IObjectContainer, SpecSyncProduct> configureContainer)
+    {
+        var container = new SpecSyncObjectContainer("engine");
+        var settings = new SyncSettings { Product = config.Product, Configuration = config };
+        traceListener ??= new ConsoleTraceListener();
+        var tracer = new SpecSyncTracer(settings, traceListener);
+
+        container.RegisterInstanceAs(config);
+        container.RegisterInstanceAs(settings);
+        container.RegisterInstanceAs<ISyncSettings>(settings);
+        container.RegisterInstanceAs(traceListener);
+        container.RegisterInstanceAs<ISpecSyncTracer>(tracer);
+        container.RegisterInstanceAs(FileSystem.Instance);
+        container.RegisterTypeAs<SpecSyncFileSystemActions, IFileSystemActions>();
+        container.RegisterTypeAs<InteractiveConsole, IConsole>();
+        container.RegisterTypeAs<ConsolePasswordHelper, IPasswordHelper>();
+        container.RegisterTypeAs<TestCaseSyncHashCalculator, ITestCaseSyncHashCalculator>();
+        container.RegisterFactoryAs<IRemoteConnection>(c =>
+            c.Resolve<CheckConfigurationTask>().OpenRemoteConnection(c.Resolve<IRemoteConnectionFactory>()));
+
+        configureContainer(container, config.Product);
+        TelemetryService.Instance.IsEnabled = !config.ToolSettings.DisableStats;
+
+        return new SynchronizationEngine(container, config, configureContainer);
+    }
+
+    public CommandResult PerformInitialize(InitializeConfigContext context) =>
+        Run(() => throw new NotImplementedException("The init job comes with the init issue."), loadPlugins: false);
+
+    public CommandResult PerformUpgrade(ConfigUpgradeContext context) =>
+        Run(() => throw new NotImplementedException("The upgrade job comes with the upgrade issue."), loadPlugins: false);
+
+    public CommandResult PerformPush() =>
+        Run(() => throw new NotImplementedException("The push job comes with the push issue."));
+
+    public CommandResult PerformPull() =>
+        Run(() => throw new NotImplementedException("The pull job comes with the pull issue."));
+
+    public CommandResult PerformPublishTestResults() =>
+        Run(() => throw new NotImplementedException("The publish-test-results job comes with the publish issue."));
+
+    public CommandResult PerformReLink() =>
+        Run(() => throw new NotImplementedException("The re-link job comes with the re-link issue."));
+
+    public CommandResult PerformLicenseCheck() => Run(() =>
+    {
+        var toolSettings = _config.ToolSettings;
+        _tracer.Log("Configuration:");
+        _tracer.Log($"  Configuration file: {_config.ConfigFilePath ?? "(none)"}");
+        _tracer.Log($"  Base folder: {_config.BaseFolder}");
+        _tracer.Log($"  Project URL: {_config.Remote.ProjectUrl ?? "(not specified)"}");
+        _tracer.Log($"  Configuration overrides applied: {YesNo(_config.LoadingOptions.HasFlag(SpecSyncConfigurationLoadingOptions.ConfigurationOverridden))}");
+        _tracer.Log($"  Statistics disabled: {YesNo(toolSettings.DisableStats)}");
+
+        var (source, license) = new LicenseReader(_container.Resolve<IFileSystem>()).Read(_config);
+        _tracer.Log("License:");
+        _tracer.Log($"  Looked for: {source}");
+        if (license == null)
+        {
+            _tracer.Log("  State: no license found");
+            return CommandResult.Success;
+        }
+        _tracer.TraceWarning(WarningCode.ConfigurationWarning, "The license could not be verified: this build holds no key to validate licenses.");
+        return CommandResult.Warnings;
+    });
+
+    private static string YesNo(bool value) => value ? "yes" : "no";
+
+    /// <summary>
+    /// Reports the configuration warnings, loads the plugins, runs the job and turns its result,
+    /// the warnings and the errors into the command result (reported to a build agent too).
+    /// </summary>
+    private CommandResult Run(Func<CommandResult> job, bool loadPlugins = true)
+    {
+        foreach (var warning in _config.Warnings)
+            _tracer.TraceWarning(WarningCode.ConfigurationWarning, warning.Message);
+
+        if (loadPlugins && _config.ToolSettings.Plugins.Count > 0)
+            _container.Resolve<INuGetPluginResolver>().LoadPlugins(_config.ToolSettings.Plugins, _container);
+
+        var result = job();
+        if (_tracer.ErrorCount > 0 && result < CommandResult.Errors)
+            result = CommandResult.Errors;
+        if (_tracer.WarningCount > 0 && result < CommandResult.Warnings)
+            result = CommandResult.Warnings;
+        if (result == CommandResult.Warnings && _config.ToolSettings.TreatWarningsAsErrors)
+            result = CommandResult.Errors;
+
+        if (AppEnvironment.UseBuildServerControl)
+        {
+            var outcome = result switch
+            {
+                CommandResult.Success => "Succeeded",
+                CommandResult.Warnings => "SucceededWithIssues",
+                _ => "Failed"
+            };
+            Console.WriteLine($"##vso[task.complete result={outcome};]");
+        }
+        return result;
+    }
+}

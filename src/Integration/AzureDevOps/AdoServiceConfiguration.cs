@@ -1,0 +1,11 @@
+using BoDi;
+
+namespace SpecSync.Integration.AzureDevOps;
+
+public static class AdoServiceConfiguration
+{
+    public static void RegisterServices(IObjectContainer container)
+    {
+        container.RegisterTypeAs<AdoRemoteConnectionFactory, IRemoteConnectionFactory>();
+    }
+}
