@@ -6,8 +6,10 @@ using SpecSync.Integration;
 using SpecSync.IO;
 using SpecSync.Licensing;
 using SpecSync.Plugins;
+using SpecSync.PublishTestResults.Loaders;
 using SpecSync.Synchronization.Hashing;
 using SpecSync.Tasks;
+using SpecSync.Tasks.PublishTestResults;
 using SpecSync.Telemetry;
 using SpecSync.Tracing;
 using SpecSync.Utils;
@@ -83,8 +85,17 @@ public class SynchronizationEngine : ISynchronizationEngine
     public CommandResult PerformPull() =>
         Run(() => throw new NotImplementedException("The pull job comes with the pull issue."));
 
-    public CommandResult PerformPublishTestResults() =>
-        Run(() => throw new NotImplementedException("The publish-test-results job comes with the publish issue."));
+    public CommandResult PerformPublishTestResults() => Run(() =>
+    {
+        if (_config.PublishTestResults.TestResult.ResultFormat == "?")
+        {
+            _tracer.Log("Available test result formats:");
+            foreach (var loader in LoadTestResultTask.GetAvailableLoaders(new TestResultLoaderProvider(_container)))
+                _tracer.Log("  " + loader.ServiceDescription);
+            return CommandResult.Success;
+        }
+        throw new NotImplementedException("The publish-test-results job comes with the publish issue.");
+    });
 
     public CommandResult PerformReLink() =>
         Run(() => throw new NotImplementedException("The re-link job comes with the re-link issue."));
