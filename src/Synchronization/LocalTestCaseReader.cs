@@ -1,0 +1,111 @@
+using Gherkin;
+using Gherkin.Ast;
+using Microsoft.Extensions.FileSystemGlobbing;
+using SpecSync.IO;
+using SpecSync.Tracing;
+
+namespace SpecSync.Synchronization;
+
+#nullable enable
+
+/// <summary>
+/// Reads the scenarios of the <c>*.feature</c> files under the base folder. A file that does not
+/// parse is reported as an error and the others go on.
+/// </summary>
+public class LocalTestCaseReader
+{
+    private readonly ISyncSettings _settings;
+    private readonly IFileSystem _fileSystem;
+    private readonly ISpecSyncTracer _tracer;
+
+    public LocalTestCaseReader(ISyncSettings settings, IFileSystem fileSystem, ISpecSyncTracer tracer)
+    {
+        _settings = settings;
+        _fileSystem = fileSystem;
+        _tracer = tracer;
+    }
+
+    /// <summary>
+    /// The scenarios selected by <c>toolSettings/sourceFileFilter</c> and
+    /// <c>toolSettings/localTestCaseFilter</c>, or all of them when <paramref name="applyFilters"/>
+    /// is false.
+    /// </summary>
+    public List<LocalTestCase> Read(bool applyFilters = true)
+    {
+        var toolSettings = _settings.Configuration.ToolSettings;
+        var baseFolder = _settings.Configuration.BaseFolder;
+        var condition = applyFilters && !string.IsNullOrWhiteSpace(toolSettings.LocalTestCaseFilter)
+            ? LocalTestCaseCondition.Parse(toolSettings.LocalTestCaseFilter)
+            : null;
+        var fileMatcher = applyFilters && !string.IsNullOrWhiteSpace(toolSettings.SourceFileFilter)
+            ? CreateMatcher(toolSettings.SourceFileFilter)
+            : null;
+
+        var testCases = new List<LocalTestCase>();
+        if (!_fileSystem.Directory.Exists(baseFolder))
+            return testCases;
+        foreach (var filePath in _fileSystem.Directory.EnumerateFiles(baseFolder, "*.feature", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+        {
+            var relativePath = _fileSystem.Path.GetRelativePath(baseFolder, filePath).Replace('\\', '/');
+            if (fileMatcher != null && !fileMatcher.Match(relativePath).HasMatches)
+                continue;
+
+            var document = Parse(filePath, relativePath);
+            if (document?.Feature == null)
+                continue;
+            testCases.AddRange(GetTestCases(document, filePath, relativePath)
+                .Where(tc => condition == null || condition.Evaluate(tc)));
+        }
+        _tracer.LogVerbose($"{testCases.Count} local test case(s) found in '{baseFolder}'.");
+        return testCases;
+    }
+
+    private GherkinDocument? Parse(string filePath, string relativePath)
+    {
+        try
+        {
+            return new Parser().Parse(new StringReader(_fileSystem.File.ReadAllText(filePath)));
+        }
+        catch (CompositeParserException ex)
+        {
+            foreach (var error in ex.Errors)
+                _tracer.TraceError($"{relativePath}({error.Location?.Line},{error.Location?.Column}): {error.Message}");
+        }
+        catch (ParserException ex)
+        {
+            _tracer.TraceError($"{relativePath}({ex.Location?.Line},{ex.Location?.Column}): {ex.Message}");
+        }
+        return null;
+    }
+
+    private static IEnumerable<LocalTestCase> GetTestCases(GherkinDocument document, string filePath, string relativePath)
+    {
+        IEnumerable<LocalTestCase> FromChildren(IEnumerable<IHasLocation> children, Background? background, Rule? rule)
+        {
+            background = children.OfType<Background>().FirstOrDefault() ?? background;
+            foreach (var child in children)
+            {
+                if (child is Scenario scenario)
+                    yield return new LocalTestCase { FilePath = filePath, RelativePath = relativePath, Document = document, Background = background, Rule = rule, Scenario = scenario };
+                else if (child is Rule childRule)
+                    foreach (var testCase in FromChildren(childRule.Children, background, childRule))
+                        yield return testCase;
+            }
+        }
+        return FromChildren(document.Feature.Children, null, null);
+    }
+
+    /// <summary>';'-separated glob patterns relative to the base folder; a pattern starting with '!' excludes.</summary>
+    private static Matcher CreateMatcher(string filter)
+    {
+        var matcher = new Matcher(StringComparison.OrdinalIgnoreCase);
+        foreach (var pattern in filter.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            if (pattern.StartsWith('!'))
+                matcher.AddExclude(pattern[1..]);
+            else
+                matcher.AddInclude(pattern);
+        }
+        return matcher;
+    }
+}
