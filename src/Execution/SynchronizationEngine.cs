@@ -97,8 +97,7 @@ public class SynchronizationEngine : ISynchronizationEngine
         throw new NotImplementedException("The publish-test-results job comes with the publish issue.");
     });
 
-    public CommandResult PerformReLink() =>
-        Run(() => throw new NotImplementedException("The re-link job comes with the re-link issue."));
+    public CommandResult PerformReLink() => Run(() => _container.Resolve<ReLinkTask>().Execute());
 
     public CommandResult PerformLicenseCheck() => Run(() =>
     {
