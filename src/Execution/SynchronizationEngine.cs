@@ -73,8 +73,21 @@ public class SynchronizationEngine : ISynchronizationEngine
         return new SynchronizationEngine(container, config, configureContainer);
     }
 
-    public CommandResult PerformInitialize(InitializeConfigContext context) =>
-        Run(() => throw new NotImplementedException("The init job comes with the init issue."), loadPlugins: false);
+    /// <summary>
+    /// Runs the init wizard; a folder given as the file to write gets a <c>specsync.json</c>.
+    /// </summary>
+    public CommandResult PerformInitialize(InitializeConfigContext context) => Run(() =>
+    {
+        var fileSystem = _container.Resolve<IFileSystem>();
+        if (context.ConfigFilePath != null)
+        {
+            context.ConfigFilePath = fileSystem.Path.GetFullPath(context.ConfigFilePath);
+            if (fileSystem.Directory.Exists(context.ConfigFilePath))
+                context.ConfigFilePath = fileSystem.Path.Combine(context.ConfigFilePath, SpecSyncConfigurationLoader.ConfigFileName);
+        }
+        new ConfigInitializer(_config, _configureContainer).Init(context);
+        return CommandResult.Success;
+    }, loadPlugins: false);
 
     public CommandResult PerformUpgrade(ConfigUpgradeContext context) =>
         Run(() => throw new NotImplementedException("The upgrade job comes with the upgrade issue."), loadPlugins: false);
