@@ -77,7 +77,7 @@ public class SynchronizationEngine : ISynchronizationEngine
         Run(() => throw new NotImplementedException("The init job comes with the init issue."), loadPlugins: false);
 
     public CommandResult PerformUpgrade(ConfigUpgradeContext context) =>
-        Run(() => throw new NotImplementedException("The upgrade job comes with the upgrade issue."), loadPlugins: false);
+        Run(() => new ConfigUpgrader(_tracer, _container.Resolve<IFileSystem>(), _config.Product).Upgrade(context), loadPlugins: false);
 
     public CommandResult PerformPush() =>
         Run(() => throw new NotImplementedException("The push job comes with the push issue."));
