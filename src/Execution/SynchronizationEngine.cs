@@ -90,7 +90,7 @@ public class SynchronizationEngine : ISynchronizationEngine
     }, loadPlugins: false);
 
     public CommandResult PerformUpgrade(ConfigUpgradeContext context) =>
-        Run(() => throw new NotImplementedException("The upgrade job comes with the upgrade issue."), loadPlugins: false);
+        Run(() => new ConfigUpgrader(_tracer, _container.Resolve<IFileSystem>(), _config.Product).Upgrade(context), loadPlugins: false);
 
     public CommandResult PerformPush() =>
         Run(() => throw new NotImplementedException("The push job comes with the push issue."));
