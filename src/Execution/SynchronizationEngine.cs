@@ -1,4 +1,6 @@
 using BoDi;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SpecSync.CLI;
 using SpecSync.Configuration;
 using SpecSync.Configuration.Wizards;
@@ -122,6 +124,10 @@ public class SynchronizationEngine : ISynchronizationEngine
         _tracer.Log($"  Project URL: {_config.Remote.ProjectUrl ?? "(not specified)"}");
         _tracer.Log($"  Configuration overrides applied: {YesNo(_config.LoadingOptions.HasFlag(SpecSyncConfigurationLoadingOptions.ConfigurationOverridden))}");
         _tracer.Log($"  Statistics disabled: {YesNo(toolSettings.DisableStats)}");
+        var settings = JObject.FromObject(_config, JsonSerializer.Create(ConfigUtils.SerializerSettings));
+        foreach (var password in settings.Descendants().OfType<JProperty>().Where(p => p.Name == "password").ToList())
+            password.Value = "***";
+        _tracer.LogVerbose("  Settings: " + settings.ToString().Replace("\n", "\n  "));
 
         var (source, license) = new LicenseReader(_container.Resolve<IFileSystem>()).Read(_config);
         _tracer.Log("License:");
