@@ -18,7 +18,7 @@ public class SpecSyncConfigurationLoader : ISpecSyncConfigurationLoader
     public const string ConfigFileName = "specsync.json";
 
     public static string UserConfigFilePath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".specsync", "specsync-user.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), ".specsync", "specsync-user.json");
 
     protected IFileSystemActions FileSystemActions { get; }
 

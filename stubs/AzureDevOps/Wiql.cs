@@ -6,9 +6,8 @@ namespace SpecSync.Stubs.AzureDevOps;
 #nullable enable
 
 /// <summary>
-/// The WIQL the stand-in understands: <c>SELECT [fields] FROM WorkItems [WHERE cond AND cond ...] [ORDER BY [System.Id] [ASC|DESC]]</c>,
-/// where a condition is <c>[field] = value</c>, <c>[field] &lt;&gt; value</c> or <c>[field] IN (value, ...)</c> and a value is
-/// a 'string', a number or <c>@project</c>. Values compare as text, case-insensitively. Anything else is a <see cref="StubException"/> (400).
+/// The WIQL understood: <c>SELECT [fields] FROM WorkItems [WHERE c AND c ...] [ORDER BY [System.Id] [ASC|DESC]]</c>, a condition
+/// being <c>[field] = v</c>, <c>&lt;&gt; v</c> or <c>IN (v, ...)</c> with a 'string', number or @project; compared as text, ignoring case.
 /// </summary>
 public class Wiql
 {

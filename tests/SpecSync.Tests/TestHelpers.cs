@@ -65,3 +65,32 @@ public static class Cli
         }
     }
 }
+
+/// <summary>
+/// The Azure DevOps replacement started in-process on a free loopback port, with a data file in
+/// the folder; it knows the user alice/secret, the token <see cref="Pat"/> and the project MyProject.
+/// </summary>
+public sealed class AdoStub : IDisposable
+{
+    public const string Pat = "abcdefghijklmnopqrstuvwxyz0123456789abcdefghijklmnop";
+
+    public SpecSync.Stubs.AzureDevOps.AdoStubServer Server { get; }
+    public string ProjectUrl => Server.Url + "/DefaultCollection/MyProject";
+
+    /// <param name="data">JSON properties added to the data file, e.g. <c>"testPlans": [...]</c>.</param>
+    public AdoStub(TempFolder folder, string data = "")
+    {
+        var dataFile = folder.Write("ado-data.json", $$"""
+            { "users": [{ "name": "alice", "password": "secret" }], "personalAccessTokens": ["{{Pat}}"],
+              "projects": [{ "name": "MyProject", "id": "p1" }]{{(data == "" ? "" : ", " + data)}} }
+            """);
+        Server = SpecSync.Stubs.AzureDevOps.AdoStubServer.Create(dataFile, "http://127.0.0.1:0");
+        Server.StartAsync().GetAwaiter().GetResult();
+    }
+
+    /// <summary>A <c>specsync.json</c> for the project, authenticated with the token.</summary>
+    public string Config(string moreSettings = "") =>
+        $$"""{ "remote": { "projectUrl": "{{ProjectUrl}}", "user": "{{Pat}}" }{{(moreSettings == "" ? "" : ", " + moreSettings)}} }""";
+
+    public void Dispose() => Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+}

@@ -2,6 +2,8 @@ using BoDi;
 
 namespace SpecSync.Integration.AzureDevOps;
 
+#nullable enable
+
 public static class AdoServiceConfiguration
 {
     public static void RegisterServices(IObjectContainer container)
