@@ -40,7 +40,7 @@ public class ReLinkTask
         static bool IsTestCaseLink(string prefix) => prefix.Equals(LocalTestCase.TestCaseLinkPrefix, StringComparison.OrdinalIgnoreCase);
         var testCaseIds = testCases.SelectMany(tc => tc.Links).Where(l => IsTestCaseLink(l.Prefix) && !workItemClones.ContainsKey(l.Id))
             .Select(l => l.Id).Distinct().ToList();
-        var testCaseClones = testCaseIds.Count == 0 ? new() : GetTestCaseClones(testCaseIds, config.ReLink.CloneOpId);
+        var testCaseClones = GetTestCaseClones(testCaseIds, config.ReLink.CloneOpId);
         int? CloneOf(string prefix, int id) =>
             workItemClones.TryGetValue(id, out var clone) || (IsTestCaseLink(prefix) && testCaseClones.TryGetValue(id, out clone)) ? clone : null;
 
