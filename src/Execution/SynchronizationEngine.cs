@@ -94,7 +94,7 @@ public class SynchronizationEngine : ISynchronizationEngine
                 _tracer.Log("  " + loader.ServiceDescription);
             return CommandResult.Success;
         }
-        throw new NotImplementedException("The publish-test-results job comes with the publish issue.");
+        return _container.Resolve<PublishTestResultsTask>().Execute();
     });
 
     public CommandResult PerformReLink() =>

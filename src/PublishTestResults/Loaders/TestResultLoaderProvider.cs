@@ -52,5 +52,6 @@ public class TestResultLoaderProvider
     }
 
     public virtual IEnumerable<ITestResultLoader> GetLoaders() =>
-        _container?.ResolveAll<ITestResultLoader>() ?? [];
+        new ITestResultLoader[] { new TrxTestResultLoader(), new JUnitTestResultLoader(), new CucumberJsonTestResultLoader() }
+            .Concat(_container?.ResolveAll<ITestResultLoader>() ?? []);
 }
