@@ -1,4 +1,6 @@
 using BoDi;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SpecSync.CLI;
 using SpecSync.Configuration;
 using SpecSync.Configuration.Wizards;
@@ -73,11 +75,24 @@ public class SynchronizationEngine : ISynchronizationEngine
         return new SynchronizationEngine(container, config, configureContainer);
     }
 
-    public CommandResult PerformInitialize(InitializeConfigContext context) =>
-        Run(() => throw new NotImplementedException("The init job comes with the init issue."), loadPlugins: false);
+    /// <summary>
+    /// Runs the init wizard; a folder given as the file to write gets a <c>specsync.json</c>.
+    /// </summary>
+    public CommandResult PerformInitialize(InitializeConfigContext context) => Run(() =>
+    {
+        var fileSystem = _container.Resolve<IFileSystem>();
+        if (context.ConfigFilePath != null)
+        {
+            context.ConfigFilePath = fileSystem.Path.GetFullPath(context.ConfigFilePath);
+            if (fileSystem.Directory.Exists(context.ConfigFilePath))
+                context.ConfigFilePath = fileSystem.Path.Combine(context.ConfigFilePath, SpecSyncConfigurationLoader.ConfigFileName);
+        }
+        new ConfigInitializer(_config, _configureContainer).Init(context);
+        return CommandResult.Success;
+    }, loadPlugins: false);
 
     public CommandResult PerformUpgrade(ConfigUpgradeContext context) =>
-        Run(() => throw new NotImplementedException("The upgrade job comes with the upgrade issue."), loadPlugins: false);
+        Run(() => new ConfigUpgrader(_tracer, _container.Resolve<IFileSystem>(), _config.Product).Upgrade(context), loadPlugins: false);
 
     public CommandResult PerformPush() =>
         Run(() => throw new NotImplementedException("The push job comes with the push issue."));
@@ -109,6 +124,10 @@ public class SynchronizationEngine : ISynchronizationEngine
         _tracer.Log($"  Project URL: {_config.Remote.ProjectUrl ?? "(not specified)"}");
         _tracer.Log($"  Configuration overrides applied: {YesNo(_config.LoadingOptions.HasFlag(SpecSyncConfigurationLoadingOptions.ConfigurationOverridden))}");
         _tracer.Log($"  Statistics disabled: {YesNo(toolSettings.DisableStats)}");
+        var settings = JObject.FromObject(_config, JsonSerializer.Create(ConfigUtils.SerializerSettings));
+        foreach (var password in settings.Descendants().OfType<JProperty>().Where(p => p.Name == "password").ToList())
+            password.Value = "***";
+        _tracer.LogVerbose("  Settings: " + settings.ToString().Replace("\n", "\n  "));
 
         var (source, license) = new LicenseReader(_container.Resolve<IFileSystem>()).Read(_config);
         _tracer.Log("License:");
