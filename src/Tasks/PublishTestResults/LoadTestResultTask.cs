@@ -60,7 +60,7 @@ public class LoadTestResultTask
             }
             catch (Exception ex) when (ex is not SpecSyncException)
             {
-                throw new SpecSyncException($"The test result file '{filePath}' could not be read as {GetName(loader)}: {ex.Message}", ex);
+                throw new SpecSyncException($"The test result file '{filePath}' could not be read as {GetName(loader)}.", ex);
             }
         }).ToList();
     }
