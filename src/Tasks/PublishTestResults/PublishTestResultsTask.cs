@@ -81,7 +81,7 @@ public class PublishTestResultsTask
                 ErrorMessage = errors.Length > 0 ? errors : null,
                 Comment = Config.TestResultSettings.GetValueOrNull("comment")
             });
-            _tracer.Log($"  {testCase}: Test Case #{point.TestCaseId} {testResults[^1].Outcome}");
+            _tracer.Log($"  {testCase} -> Test Case #{point.TestCaseId}: {testResults[^1].Outcome}");
         }
 
         var run = CreateTestRun(planId, testResults, files[0]);
