@@ -112,8 +112,7 @@ public class SynchronizationEngine : ISynchronizationEngine
         return _container.Resolve<PublishTestResultsTask>().Execute();
     });
 
-    public CommandResult PerformReLink() =>
-        Run(() => throw new NotImplementedException("The re-link job comes with the re-link issue."));
+    public CommandResult PerformReLink() => Run(() => _container.Resolve<ReLinkTask>().Execute());
 
     public CommandResult PerformLicenseCheck() => Run(() =>
     {
