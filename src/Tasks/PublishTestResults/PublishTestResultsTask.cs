@@ -84,7 +84,7 @@ public class PublishTestResultsTask
             _tracer.Log($"  {testCase} -> Test Case #{point.TestCaseId}: {testResults[^1].Outcome}");
         }
 
-        var run = CreateTestRun(planId, testResults, files[0]);
+        var run = BuildTestRun(planId, testResults, files[0]);
         var outcomes = string.Join(", ", testResults.GroupBy(r => r.Outcome).Select(g => $"{g.Key}: {g.Count()}"));
         if (_settings.Configuration.ToolSettings.DryRun)
         {
@@ -177,7 +177,7 @@ public class PublishTestResultsTask
         return used.FirstOrDefault();
     }
 
-    private TestRun CreateTestRun(int planId, List<TestResult> testResults, (string FilePath, LocalTestRun Run) firstFile)
+    private TestRun BuildTestRun(int planId, List<TestResult> testResults, (string FilePath, LocalTestRun Run) firstFile)
     {
         var settings = Config.TestRunSettings;
         var run = new TestRun
