@@ -95,10 +95,10 @@ public class SynchronizationEngine : ISynchronizationEngine
         Run(() => new ConfigUpgrader(_tracer, _container.Resolve<IFileSystem>(), _config.Product).Upgrade(context), loadPlugins: false);
 
     public CommandResult PerformPush() =>
-        Run(() => throw new NotImplementedException("The push job comes with the push issue."));
+        Run(() => _container.Resolve<PushTask>().Execute());
 
     public CommandResult PerformPull() =>
-        Run(() => throw new NotImplementedException("The pull job comes with the pull issue."));
+        Run(() => _container.Resolve<PullTask>().Execute());
 
     public CommandResult PerformPublishTestResults() => Run(() =>
     {

@@ -32,14 +32,8 @@ public class LocalTestCaseReader
     /// </summary>
     public List<LocalTestCase> Read(bool applyFilters = true)
     {
-        var toolSettings = _settings.Configuration.ToolSettings;
         var baseFolder = _settings.Configuration.BaseFolder;
-        var condition = applyFilters && !string.IsNullOrWhiteSpace(toolSettings.LocalTestCaseFilter)
-            ? LocalTestCaseCondition.Parse(toolSettings.LocalTestCaseFilter)
-            : null;
-        var fileMatcher = applyFilters && !string.IsNullOrWhiteSpace(toolSettings.SourceFileFilter)
-            ? CreateMatcher(toolSettings.SourceFileFilter)
-            : null;
+        var fileMatcher = applyFilters ? CreateMatcher() : null;
 
         var testCases = new List<LocalTestCase>();
         if (!_fileSystem.Directory.Exists(baseFolder))
@@ -53,11 +47,21 @@ public class LocalTestCaseReader
             var document = Parse(filePath, relativePath);
             if (document?.Feature == null)
                 continue;
-            testCases.AddRange(GetTestCases(document, filePath, relativePath)
-                .Where(tc => condition == null || condition.Evaluate(tc)));
+            testCases.AddRange(GetTestCases(document, filePath, relativePath));
         }
+        if (applyFilters)
+            testCases = Select(testCases);
         _tracer.LogVerbose($"{testCases.Count} local test case(s) found in '{baseFolder}'.");
         return testCases;
+    }
+
+    /// <summary>The ones of <paramref name="testCases"/> that the two filters select.</summary>
+    public List<LocalTestCase> Select(IEnumerable<LocalTestCase> testCases)
+    {
+        var filter = _settings.Configuration.ToolSettings.LocalTestCaseFilter;
+        var condition = string.IsNullOrWhiteSpace(filter) ? null : LocalTestCaseCondition.Parse(filter);
+        var fileMatcher = CreateMatcher();
+        return testCases.Where(tc => (fileMatcher == null || fileMatcher.Match(tc.RelativePath).HasMatches) && (condition == null || condition.Evaluate(tc))).ToList();
     }
 
     private GherkinDocument? Parse(string filePath, string relativePath)
@@ -96,8 +100,11 @@ public class LocalTestCaseReader
     }
 
     /// <summary>';'-separated glob patterns relative to the base folder; a pattern starting with '!' excludes.</summary>
-    private static Matcher CreateMatcher(string filter)
+    private Matcher? CreateMatcher()
     {
+        var filter = _settings.Configuration.ToolSettings.SourceFileFilter;
+        if (string.IsNullOrWhiteSpace(filter))
+            return null;
         var matcher = new Matcher(StringComparison.OrdinalIgnoreCase);
         foreach (var pattern in filter.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
