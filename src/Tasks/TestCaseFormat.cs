@@ -44,19 +44,28 @@ public static class TestCaseFormat
             [Title] = testCase.Name,
             [Steps] = FormatSteps(steps),
             [Tags] = string.Join("; ", testCase.AllTags.Where(t => !LocalTestCase.IsLinkTag(t)).Select(t => t.TrimStart('@')).Distinct(StringComparer.OrdinalIgnoreCase)),
-            [Parameters] = names.Count == 0 ? "" : Format(new XElement("parameters",
-                names.Select(n => new XElement("param", new XAttribute("name", n), new XAttribute("bind", "default"))))),
-            [DataSource] = names.Count == 0 ? "" : FormatDataSource(names, rows)
+            [Parameters] = FormatParameters(names),
+            [DataSource] = FormatDataSource(names, rows)
         };
     }
 
     /// <summary>
     /// Whether the Test Case holds the fields the scenario gives: the one "differs" rule of push
-    /// and pull. The steps count as read back, so the server's HTML formatting does not differ.
+    /// and pull. Steps and parameters count as read back, so the server's formatting does not differ.
     /// </summary>
-    public static bool IsUpToDate(ITestCaseSyncHashCalculator hashCalculator, WorkItem testCase, Dictionary<string, object?> fields) =>
-        hashCalculator.Calculate(fields.Select(f => KeyValuePair.Create(f.Key, f.Value?.ToString()))) ==
-        hashCalculator.Calculate(fields.Keys.Select(k => KeyValuePair.Create(k, k == Steps ? FormatSteps(GetSteps(testCase)) : testCase.GetField(k))));
+    public static bool IsUpToDate(ITestCaseSyncHashCalculator hashCalculator, WorkItem testCase, Dictionary<string, object?> fields)
+    {
+        var names = GetParameterNames(testCase);
+        var readBack = new Dictionary<string, string?>
+        {
+            [Title] = testCase.GetField(Title),
+            [Steps] = FormatSteps(GetSteps(testCase)),
+            [Tags] = testCase.GetField(Tags),
+            [Parameters] = FormatParameters(names),
+            [DataSource] = FormatDataSource(names, GetParameterRows(testCase, names))
+        };
+        return hashCalculator.Calculate(fields.Select(f => KeyValuePair.Create(f.Key, f.Value?.ToString()))) == hashCalculator.Calculate(readBack);
+    }
 
     /// <summary>The text of each step, lines separated by '\n'.</summary>
     public static List<string> GetSteps(WorkItem testCase) =>
@@ -98,7 +107,7 @@ public static class TestCaseFormat
 
     private static string GetStepText(Step step)
     {
-        var lines = new List<string> { step.Keyword.Trim() + " " + step.Text };
+        var lines = new List<string> { (step.Keyword.Trim() == "*" ? "" : step.Keyword.Trim() + " ") + step.Text };
         if (step.Argument is DataTable table)
             lines.AddRange(FormatTable(table.Rows.Select(r => r.Cells.Select(c => c.Value).ToList()).ToList()));
         else if (step.Argument is DocString docString)
@@ -123,8 +132,13 @@ public static class TestCaseFormat
         return string.Join("\n", text.Split('\n').Select(l => l.TrimEnd())).Trim('\n');
     }
 
+    private static string FormatParameters(List<string> names) => names.Count == 0 ? "" :
+        Format(new XElement("parameters", names.Select(n => new XElement("param", new XAttribute("name", n), new XAttribute("bind", "default")))));
+
     private static string FormatDataSource(List<string> names, IEnumerable<List<string>> rows)
     {
+        if (names.Count == 0)
+            return "";
         var columns = names.Select(n => XmlConvert.EncodeLocalName(n)!).ToList();
         var table = new XElement(_xs + "element", new XAttribute("name", "Table1"), new XElement(_xs + "complexType", new XElement(_xs + "sequence",
             columns.Select(c => new XElement(_xs + "element", new XAttribute("name", c), new XAttribute("type", "xs:string"), new XAttribute("minOccurs", 0))))));
