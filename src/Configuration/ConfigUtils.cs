@@ -4,6 +4,7 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using SpecSync.IO;
+using SpecSync.Utils;
 
 namespace SpecSync.Configuration;
 
@@ -131,7 +132,7 @@ public static class ConfigUtils
             if (targetType == typeof(int))
                 return new JValue(int.Parse(value));
             if (targetType.IsEnum)
-                return new JValue(Enum.Parse(targetType, value, true).ToString()!.ToCamelCaseName());
+                return new JValue(Enum.Parse(targetType, value, true).ToString()!.ToCamelCase());
             if (_contractResolver.ResolveContract(targetType) is JsonArrayContract)
                 return new JArray(value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             if (targetType == typeof(TestResultSource))
@@ -143,6 +144,4 @@ public static class ConfigUtils
             throw new SpecSyncConfigurationException($"Invalid value '{value}' for the configuration setting '{path}'.", ex);
         }
     }
-
-    private static string ToCamelCaseName(this string value) => char.ToLowerInvariant(value[0]) + value[1..];
 }
