@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using BoDi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -124,8 +126,9 @@ public class SynchronizationEngine : ISynchronizationEngine
         _tracer.Log($"  Configuration overrides applied: {YesNo(_config.LoadingOptions.HasFlag(SpecSyncConfigurationLoadingOptions.ConfigurationOverridden))}");
         _tracer.Log($"  Statistics disabled: {YesNo(toolSettings.DisableStats)}");
         var settings = JObject.FromObject(_config, JsonSerializer.Create(ConfigUtils.SerializerSettings));
-        foreach (var password in settings.Descendants().OfType<JProperty>().Where(p => p.Name == "password").ToList())
-            password.Value = "***";
+        foreach (var secret in settings.Descendants().OfType<JProperty>().Where(p => p.Name == "password" ||
+                     p.Name == "user" && p.Value is JValue { Value: string user } && CheckConfigurationTask.IsPersonalAccessToken(user)).ToList())
+            secret.Value = "***";
         _tracer.LogVerbose("  Settings: " + settings.ToString().Replace("\n", "\n  "));
 
         var (source, license) = new LicenseReader(_container.Resolve<IFileSystem>()).Read(_config);
@@ -154,7 +157,17 @@ public class SynchronizationEngine : ISynchronizationEngine
         if (loadPlugins && _config.ToolSettings.Plugins.Count > 0)
             _container.Resolve<INuGetPluginResolver>().LoadPlugins(_config.ToolSettings.Plugins, _container);
 
-        var result = job();
+        CommandResult result;
+        try
+        {
+            result = job();
+        }
+        catch (TargetInvocationException ex) when (ex.InnerException != null)
+        {
+            // the container calls factories (the remote connection) by reflection
+            ExceptionDispatchInfo.Throw(ex.InnerException);
+            throw;
+        }
         if (_tracer.ErrorCount > 0 && result < CommandResult.Errors)
             result = CommandResult.Errors;
         if (_tracer.WarningCount > 0 && result < CommandResult.Warnings)

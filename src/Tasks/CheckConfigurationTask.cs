@@ -44,9 +44,10 @@ public class CheckConfigurationTask
         Remote.Password ??= knownRemote.Password;
     }
 
+    public bool GetIsPATAuthentication(SpecSyncConfiguration configuration) => IsPersonalAccessToken(configuration.Remote.User);
+
     /// <summary>An Azure DevOps personal access token: 52 lowercase letters and digits.</summary>
-    public bool GetIsPATAuthentication(SpecSyncConfiguration configuration) =>
-        configuration.Remote.User != null && Regex.IsMatch(configuration.Remote.User, "^[a-z0-9]{52}$");
+    public static bool IsPersonalAccessToken(string? user) => user != null && Regex.IsMatch(user, "^[a-z0-9]{52}$");
 
     /// <summary>
     /// Asks for a missing user (or for one when the user is '?') and for the password of a user

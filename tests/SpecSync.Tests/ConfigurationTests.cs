@@ -20,6 +20,11 @@ public class ConfigurationTests
         Assert.Equal(0, exitCode);
         Assert.Contains("Project URL: http://127.0.0.1:1/Coll/MyProject", output);
         Assert.Contains("no license found", output);
+
+        folder.Write("specsync.json", $$"""{ "remote": { "user": "bob" }, "knownRemotes": [ { "user": "{{AdoStub.Pat}}" } ] }""");
+        (_, output) = Cli.Run(folder.Path, ["info", "--verbose"]);
+        Assert.Contains("\"user\": \"bob\"", output);
+        Assert.DoesNotContain(AdoStub.Pat, output);
     }
 
     [Fact]

@@ -112,6 +112,11 @@ public class PushTests
         (_, output) = Cli.Run(folder.Path, ["push", "--linkOnly", "--filter", "@pricing"]);
         Assert.Contains("Push: 0 created, 0 updated, 0 up to date, 1 skipped, 0 failed.", output);
         Assert.Contains("the price is", TestCase(stub, "Price of a product").GetField("Microsoft.VSTS.TCM.Steps"));
+
+        (exitCode, output) = Cli.Run(folder.Path, ["push", "--configOverride", "remote/projectUrl="]);
+        Assert.Equal(100, exitCode);
+        Assert.Contains("ERROR: The project URL is not specified", output);
+        Assert.DoesNotContain("target of an invocation", output);
     }
 
     [Fact]
