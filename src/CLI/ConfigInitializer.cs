@@ -255,6 +255,7 @@ namespace SpecSync.CLI
             if (settings.CredentialsResolvedFromUserConfig)
             {
                 _console.WriteLine("Loading credentials from user-config...");
+                settings.UserName = configuration.Remote.User;
             }
             else
             {

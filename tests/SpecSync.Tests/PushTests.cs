@@ -107,6 +107,14 @@ public class PushTests
         Assert.Contains("Push: 0 created, 0 updated, 0 up to date, 1 skipped, 0 failed.", output);
         Assert.Empty(stub.Server.Data.WorkItems);
 
+        folder.Write("specsync.json", stub.Config("""
+            "synchronization": { "disableLocalChanges": true }
+            """));
+        (exitCode, output) = Cli.Run(folder.Path, ["push", "--filter", "@pricing"]);
+        Assert.Equal(5, exitCode);
+        Assert.Empty(stub.Server.Data.WorkItems);
+        folder.Write("specsync.json", stub.Config());
+
         Cli.Run(folder.Path, ["push", "--filter", "@pricing"]);
         File.WriteAllText(Path.Combine(folder.Path, "Prices.feature"), folder.Read("Prices.feature").Replace("the price is", "it costs"));
         (_, output) = Cli.Run(folder.Path, ["push", "--linkOnly", "--filter", "@pricing"]);

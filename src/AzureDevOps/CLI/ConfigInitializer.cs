@@ -252,6 +252,7 @@ namespace SpecSync.AzureDevOps.CLI
             if (settings.CredentialsResolvedFromUserConfig)
             {
                 _console.WriteLine("Loading credentials from user-config...");
+                settings.UserName = config.Remote.User;
             }
             else
             {

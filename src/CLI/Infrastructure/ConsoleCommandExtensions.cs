@@ -79,7 +79,7 @@ namespace SpecSync.CLI.Infrastructure
         {
             var optionResult = context.ParseResult.GetResult(option);
             optionText = optionResult?.IdentifierToken?.Value;
-            return optionResult != null;
+            return optionResult is { Implicit: false };
         }
 
         public static bool IsDeprecatedAliasSpecified<T>(this ConsoleOption<T> option, CliContext context, out string? optionText)
