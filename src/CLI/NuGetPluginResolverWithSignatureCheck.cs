@@ -23,8 +23,7 @@ public class NuGetPluginResolverWithSignatureCheck : NuGetPluginResolver
     /// </summary>
     protected override async Task<string?> GetAuthorSignatureThumbprint(PackageReaderBase packageReader)
     {
-        var cancellationToken = CancellationToken.None;
-        var signature = await packageReader.GetPrimarySignatureAsync(cancellationToken);
+        var signature = await packageReader.GetPrimarySignatureAsync(CancellationToken.None);
             
         if (signature == null)
             return null;

@@ -5,7 +5,6 @@ using SpecSync.IO;
 namespace SpecSync.CLI.Commands;
 
 #nullable enable
-using System.Collections.Generic;
 using System.CommandLine;
 using SpecSync.CLI.Infrastructure;
 

@@ -118,8 +118,7 @@ public abstract class SpecSyncCommand : ConsoleCommand
                     "*.json",
                     SearchOption.TopDirectoryOnly)
                 .Select(Path.GetFileName)
-                .Where(f => f.StartsWith(arg.WordToComplete, StringComparison.OrdinalIgnoreCase))
-                .Select(f => f);
+                .Where(f => f.StartsWith(arg.WordToComplete, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

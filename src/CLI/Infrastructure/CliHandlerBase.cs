@@ -31,10 +31,10 @@ namespace SpecSync.CLI.Infrastructure
 
         protected abstract IEnumerable<ConsoleCommand> CreateCommands();
 
-        protected CliHandlerBase(IFileSystem fileSystem, string _description, string _toolName = null)
+        protected CliHandlerBase(IFileSystem fileSystem, string description, string toolName = null)
         {
-            this._description = _description;
-            this._toolName = _toolName;
+            _description = description;
+            _toolName = toolName;
             FileSystem = fileSystem;
         }
 
@@ -298,8 +298,7 @@ namespace SpecSync.CLI.Infrastructure
             // in case of single exception in the aggregate exception, we unwrap it
             if (ex is AggregateException aggEx)
             {
-                var flattenedAggregate = aggEx.Flatten();
-                var exceptions = flattenedAggregate.InnerExceptions;
+                var exceptions = aggEx.Flatten().InnerExceptions;
                 if(exceptions.Count==1)
                     return exceptions[0];
             }
